@@ -16,7 +16,9 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        protected Logging.ManualLogSource Logger => new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
+        private Logging.ManualLogSource logger;
+
+        protected Logging.ManualLogSource Logger => logger ??= new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
     }
 }
 

@@ -165,10 +165,10 @@ namespace Lannoza.FriendlyTrollstav
     internal static class CaptureAttackContext
     {
         /// <summary>
-        /// Priority 800 runs ahead of default-priority prefixes, so the flag is already set when
+        /// Priority.First runs ahead of default-priority prefixes, so the flag is already set when
         /// NoAreaPlayerHit's prefix on Aoe.OnHit reads it.
         /// </summary>
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static void Prefix(object __instance, out bool __state)
         {
             __state = Rules.InTrollEffect;

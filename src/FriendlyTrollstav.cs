@@ -62,12 +62,11 @@ namespace Lannoza.FriendlyTrollstav
         {
             if (component == null) return false;
             if (component.GetComponentInParent<FriendlyEffect>() != null) return true;
-            Character c = component as Character;
-            if (IsTroll(c)) return true;
-            ZNetView v = component.GetComponent<ZNetView>();
+            if (IsTroll(component as Character)) return true;
+            ZNetView view = component.GetComponent<ZNetView>();
             // The ZDO flag lets peers that never added FriendlyEffect to their own instance still
             // treat the object as protected.
-            if (v != null && v.IsValid() && v.GetZDO().GetBool("lannoza_friendly_trollstav", false)) return true;
+            if (view != null && view.IsValid() && view.GetZDO().GetBool("lannoza_friendly_trollstav", false)) return true;
             // Looked up by reflection so any component type with an m_owner field, such as
             // Projectile or Aoe after Setup, counts when a summoned troll owns it.
             FieldInfo field = AccessTools.Field(component.GetType(), "m_owner");
@@ -199,8 +198,8 @@ namespace Lannoza.FriendlyTrollstav
                 MethodInfo method = instruction.operand as MethodInfo;
                 if (method != null && method.DeclaringType == typeof(UnityEngine.Object) && method.Name == "Instantiate" && method.IsGenericMethod && method.ReturnType == typeof(GameObject))
                 {
-                    ParameterInfo[] p = method.GetParameters();
-                    if (p.Length == 3 && p[1].ParameterType == typeof(Vector3) && p[2].ParameterType == typeof(Quaternion))
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (parameters.Length == 3 && parameters[1].ParameterType == typeof(Vector3) && parameters[2].ParameterType == typeof(Quaternion))
                     {
                         // Spawn takes the same arguments and returns the same type as
                         // Instantiate<GameObject>(prefab, position, rotation), so the stack stays
